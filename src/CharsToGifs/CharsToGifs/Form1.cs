@@ -130,7 +130,7 @@ namespace CharsToGifs
             {
                 Process proc = new Process();
                 proc.StartInfo.FileName = sffPath;
-                proc.StartInfo.Arguments = '\"' + sfffile + "\" " + '\"' + outputCharDirectory + '\\' + outputFileName + '\"';
+                proc.StartInfo.Arguments = '\"' + sfffile + "\" " + '\"' + Path.Combine(outputCharDirectory, outputFileName) + '\"';
                 proc.Start();
                 proc.WaitForExit(120000);
             }
@@ -150,11 +150,12 @@ namespace CharsToGifs
                 {
                     if (air != null && Animatedefs.Count() > 0)
                     {
-                        string folderName = outputCharDirectory + "\\" + air.comment.Replace("/", " ");
-                        string path = folderName + ".gif";
+                        string folderName = Path.Combine(outputCharDirectory, air.comment.Replace("/", " "));
+                        string path = Path.Combine(outputAnimDirectory, Path.GetFileName(folderName) + ".gif");
                         if (!File.Exists(path))
                         {
                             Createdir(folderName);
+                            Createdir(outputAnimDirectory);
                             ResizeBitmaps(Animatedefs, folderName);
                             GifBitmapEncoder e = new GifBitmapEncoder();
                             foreach (string file in Directory.GetFiles(folderName))
@@ -219,18 +220,19 @@ namespace CharsToGifs
             int name = 1;
             int maxX = Animatedefs.Max(x => x.x);
             int maxY = Animatedefs.Max(y => y.y);
+            List<System.Drawing.Size> sizes = Animatedefs.Select(d => { using (Bitmap b = new Bitmap(d.name)) return new System.Drawing.Size(maxX - d.x + b.Width, maxY - d.y + b.Height); }).ToList();
             foreach (Def def in Animatedefs)
             {
                 using (Bitmap image = new Bitmap(def.name))
                 {
-                    using (Bitmap cleanImage = new Bitmap(maxX - def.x + image.Width, maxY - def.y + image.Height))
+                    using (Bitmap cleanImage = new Bitmap(sizes.Max(s => s.Width), sizes.Max(s => s.Height)))
                     {
                         using (Graphics gr = Graphics.FromImage(cleanImage))
                         {
                             gr.Clear(Color.Transparent);
                             gr.DrawImage(image, new Rectangle(maxX - def.x, maxY - def.y, image.Width, image.Height));
                         }
-                        cleanImage.Save(folderName + "\\" + ((name++).ToString("D4") + ".png"));
+                        cleanImage.Save(Path.Combine(folderName, (name++).ToString("D4") + ".png"));
                     }
 
                 }
@@ -317,7 +319,7 @@ namespace CharsToGifs
         List<Def> readDef(string outputCharDirectory)
         {
             List<Def> defs = new List<Def>();
-            StreamReader sr = new StreamReader(outputCharDirectory + "\\" + outputFileName + "-sff.def");
+            StreamReader sr = new StreamReader(Path.Combine(outputCharDirectory, outputFileName + "-sff.def"));
             string line;
             bool startRead = false;
             while ((line = sr.ReadLine()) != null)
