@@ -100,14 +100,14 @@ namespace CharsToGifs.Tests
         public void WriteDelayByteWritesEachFramesTicksInOrder()
         {
             byte[] frame = { 0x21, 0xF9, 4, 0, 0, 0, 0, 0, 0x2C, 0, 0, 0, 0, 1, 0, 1, 0, 0, 2, 2, 0x44, 1, 0 };
-            byte[] screen = { 1, 0, 1, 0, 0x80, 0, 0, 0, 0, 0, 255, 255, 255 };
+            byte[] screen = { 1, 0, 1, 0, 0x80, 0, 0, 0x21, 0x21, 0x21, 255, 255, 255 };
             string gif = Path.Combine(NewDir(), "a.gif");
             File.WriteAllBytes(gif, Encoding.ASCII.GetBytes("GIF89a").Concat(screen)
-                .Concat(frame).Concat(frame).Concat(frame).Concat(new byte[] { 0x3B }).ToArray());
-            Call(new Form1(), "writeDelayByte", gif, new List<int> { 12, 20, 60 });
+                .Concat(frame).Concat(frame).Concat(frame).Concat(frame).Concat(new byte[] { 0x3B }).ToArray());
+            Call(new Form1(), "writeDelayByte", gif, new List<int> { 5, 12, 20, 60 });
             byte[] bytes = File.ReadAllBytes(gif);
             var delays = Enumerable.Range(0, bytes.Length - 1).Where(i => bytes[i] == 0x21 && bytes[i + 1] == 0xF9).Select(i => bytes[i + 4]);
-            Assert.Equal(new byte[] { 16, 33, 101 }, delays);
+            Assert.Equal(new byte[] { 8, 20, 33, 101 }, delays);
         }
     }
 }

@@ -352,7 +352,7 @@ namespace CharsToGifs
                 {
                     if (Path.GetExtension(file).Equals(".png"))
                     {
-                        using (Bitmap bmp = new Bitmap(file))
+                        using (Bitmap bmp = new Bitmap(new MemoryStream(File.ReadAllBytes(file))))
                         {
                             Dictionary<Color, int> dict = new Color[]{bmp.GetPixel(0, 0),
                             bmp.GetPixel(bmp.Width-1, 0),
@@ -388,7 +388,7 @@ namespace CharsToGifs
                         {
                             if ((token = input.ReadByte()) != 0xf9)
                             {
-                                break;
+                                continue;
                             }
                             for (byte i = 0; i < 7; i++)
                             {
@@ -403,7 +403,7 @@ namespace CharsToGifs
                                 if (i == 6 && token == 0x2c)
                                 {
                                     input.Seek(-5, SeekOrigin.Current);
-                                    input.WriteByte((byte)(tick.ElementAt(0) / 10 * 17 - 0.4));
+                                    input.WriteByte((byte)(tick.ElementAt(0) / 10.0 * 17 - 0.4));
                                     tick.RemoveAt(0);
                                     break;
                                 }
