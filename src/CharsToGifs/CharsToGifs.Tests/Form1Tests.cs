@@ -53,9 +53,9 @@ namespace CharsToGifs.Tests
             typeof(Form1).GetField("sfffile", BindingFlags.NonPublic | BindingFlags.Instance)
                 .SetValue(form, Path.Combine(testDir, "data", "testchar", "testchar.sff"));
             Environment.CurrentDirectory = testDir;
-            Call(form, "Ssf2pngStart", output);
+            Call(form, "Sff2pngStart", output);
             Call(form, "makeTrancepareny", output);
-            Call(form, "Ssf2pngStart", output);
+            Call(form, "Sff2pngStart", output);
             var defs = (List<Def>)Call(form, "readDef", output);
             Assert.Equal(new[] { "0 0 10 30", "0 1 12 30", "0 2 10 30", "200 0 8 20" },
                 defs.Select(d => d.group + " " + d.index + " " + d.x + " " + d.y));

@@ -78,7 +78,7 @@ namespace CharsToGifs
                         string outputCharDirectory = tB_OutputImageDir.Text + Path.GetFileNameWithoutExtension(sfffile);
                         string outputAnimDirectory = tB_OutputAnimDir.Text + Path.GetFileNameWithoutExtension(sfffile);
                         CheckDiscFreeSpace(path.Substring(0, 3));
-                        Ssf2pngStart(outputCharDirectory);
+                        Sff2pngStart(outputCharDirectory);
                         makeTrancepareny(outputCharDirectory);
                         CreateGifAnimations(outputCharDirectory, outputAnimDirectory);
                         sfffile = "";
@@ -108,7 +108,7 @@ namespace CharsToGifs
                         string outputCharDirectory = tB_OutputImageDir.Text + Path.GetFileNameWithoutExtension(sfffile);
                         string outputAnimDirectory = tB_OutputAnimDir.Text + Path.GetFileNameWithoutExtension(sfffile);
                         CheckDiscFreeSpace(path.Substring(0, 3));
-                        Ssf2pngStart(outputCharDirectory);
+                        Sff2pngStart(outputCharDirectory);
                         makeTrancepareny(outputCharDirectory);
                         CreateGifAnimations(outputCharDirectory, outputAnimDirectory);
                         sfffile = "";
@@ -121,15 +121,15 @@ namespace CharsToGifs
             {
             }
         }
-        void Ssf2pngStart(string outputCharDirectory)
+        void Sff2pngStart(string outputCharDirectory)
         {
-            string sffPath = Environment.CurrentDirectory + "\\sff2png.exe";
+            string sff2pngPath = Environment.CurrentDirectory + "\\sff2png.exe";
             CreateDirectory(outputCharDirectory);
             List<string> getter = Directory.GetFiles(outputCharDirectory).ToList();
             if (getter.Count == 0)
             {
                 Process proc = new Process();
-                proc.StartInfo.FileName = sffPath;
+                proc.StartInfo.FileName = sff2pngPath;
                 proc.StartInfo.Arguments = '\"' + sfffile + "\" " + '\"' + Path.Combine(outputCharDirectory, outputFileName) + '\"';
                 proc.Start();
                 proc.WaitForExit(120000);
