@@ -54,8 +54,8 @@ namespace CharsToGifs
                     List<string> subDirs = Directory.GetFileSystemEntries(path).ToList();
                     foreach (string file in subDirs)
                     {
-                        IEnumerable<string> said = mugendirs.Where(x => x == Path.GetDirectoryName(file));
-                        if (said.Count() == 0)
+                        IEnumerable<string> matchingMugenDirs = mugendirs.Where(x => x == Path.GetDirectoryName(file));
+                        if (matchingMugenDirs.Count() == 0)
                         {
                             gamedir = Path.GetDirectoryName(file);
                         }
@@ -125,8 +125,8 @@ namespace CharsToGifs
         {
             string sff2pngPath = Environment.CurrentDirectory + "\\sff2png.exe";
             CreateDirectory(outputCharDirectory);
-            List<string> getter = Directory.GetFiles(outputCharDirectory).ToList();
-            if (getter.Count == 0)
+            List<string> files = Directory.GetFiles(outputCharDirectory).ToList();
+            if (files.Count == 0)
             {
                 Process proc = new Process();
                 proc.StartInfo.FileName = sff2pngPath;
@@ -198,17 +198,17 @@ namespace CharsToGifs
                 }
                 else if (int.TryParse(line[0].ToString(), out int num))
                 {
-                    string[] containerStrings = line.Split(',');
-                    air.group = containerStrings[0].TrimStart(new char[0]);
-                    air.index = containerStrings[1].TrimStart(new char[0]);
-                    air.x = int.Parse(containerStrings[2].TrimStart(new char[0]));
-                    air.y = int.Parse(containerStrings[3].TrimStart(new char[0]));
-                    tick.Add(int.Parse(containerStrings[4].TrimStart(new char[0])));
+                    string[] fields = line.Split(',');
+                    air.group = fields[0].TrimStart(new char[0]);
+                    air.index = fields[1].TrimStart(new char[0]);
+                    air.x = int.Parse(fields[2].TrimStart(new char[0]));
+                    air.y = int.Parse(fields[3].TrimStart(new char[0]));
+                    tick.Add(int.Parse(fields[4].TrimStart(new char[0])));
 
-                    Def proxyDef = defs.FirstOrDefault(x => x.group.Equals(air.group) && x.index.Equals(air.index));
-                    if (proxyDef != null)
+                    Def spriteDef = defs.FirstOrDefault(x => x.group.Equals(air.group) && x.index.Equals(air.index));
+                    if (spriteDef != null)
                     {
-                        Animatedefs.Add(proxyDef);
+                        Animatedefs.Add(spriteDef);
 
 
                     }
@@ -263,9 +263,9 @@ namespace CharsToGifs
                         {
                             using (Bitmap source = new Bitmap(def.name))
                             {
-                                using (Bitmap clearrY = source.Clone(new Rectangle(i, j, source.Width - i, source.Height - j), source.PixelFormat))
+                                using (Bitmap croppedImage = source.Clone(new Rectangle(i, j, source.Width - i, source.Height - j), source.PixelFormat))
                                 {
-                                    clearrY.Save(ms, ImageFormat.Png);
+                                    croppedImage.Save(ms, ImageFormat.Png);
                                 }
                             }
                             File.Delete(def.name);
@@ -332,12 +332,12 @@ namespace CharsToGifs
                 if (startRead)
                 {
                     Def def = new Def();
-                    string[] defs1 = line.Split(',');
-                    def.group = defs1[0].TrimStart(new char[0]);
-                    def.index = defs1[1].TrimStart(new char[0]);
-                    def.name = defs1[2].TrimStart(new char[0]);
-                    def.x = int.Parse(defs1[3].TrimStart(new char[0]));
-                    def.y = int.Parse(defs1[4].TrimStart(new char[0]));
+                    string[] fields = line.Split(',');
+                    def.group = fields[0].TrimStart(new char[0]);
+                    def.index = fields[1].TrimStart(new char[0]);
+                    def.name = fields[2].TrimStart(new char[0]);
+                    def.x = int.Parse(fields[3].TrimStart(new char[0]));
+                    def.y = int.Parse(fields[4].TrimStart(new char[0]));
                     defs.Add(def);
                 }
             }
@@ -345,10 +345,10 @@ namespace CharsToGifs
         }
         void makeTrancepareny(string outputCharDirectory)
         {
-            List<string> getter = Directory.GetFiles(outputCharDirectory).ToList();
-            if (getter.Count > 0)
+            List<string> files = Directory.GetFiles(outputCharDirectory).ToList();
+            if (files.Count > 0)
             {
-                foreach (string file in getter)
+                foreach (string file in files)
                 {
                     if (Path.GetExtension(file).Equals(".png"))
                     {
@@ -424,8 +424,8 @@ namespace CharsToGifs
         }
         void CheckDiscFreeSpace(string disc)
         {
-            DriveInfo info2 = new DriveInfo(disc);
-            System.Windows.Forms.MessageBox.Show((info2.AvailableFreeSpace / 1024 / 1024).ToString("#,##") + " MB");
+            DriveInfo info = new DriveInfo(disc);
+            System.Windows.Forms.MessageBox.Show((info.AvailableFreeSpace / 1024 / 1024).ToString("#,##") + " MB");
         }
     }
 
