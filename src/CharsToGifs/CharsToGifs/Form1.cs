@@ -6,8 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using System.Drawing.Text;
-using System.Windows.Media.Imaging;
-using System.Windows.Interop;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 namespace CharsToGifs
@@ -199,11 +197,11 @@ namespace CharsToGifs
                 else if (int.TryParse(line[0].ToString(), out int num))
                 {
                     string[] fields = line.Split(',');
-                    air.group = fields[0].TrimStart(new char[0]);
-                    air.index = fields[1].TrimStart(new char[0]);
-                    air.x = int.Parse(fields[2].TrimStart(new char[0]));
-                    air.y = int.Parse(fields[3].TrimStart(new char[0]));
-                    tick.Add(int.Parse(fields[4].TrimStart(new char[0])));
+                    air.group = fields[0].TrimStart();
+                    air.index = fields[1].TrimStart();
+                    air.x = int.Parse(fields[2].TrimStart());
+                    air.y = int.Parse(fields[3].TrimStart());
+                    tick.Add(int.Parse(fields[4].TrimStart()));
 
                     Def spriteDef = defs.FirstOrDefault(x => x.group.Equals(air.group) && x.index.Equals(air.index));
                     if (spriteDef != null)
@@ -311,9 +309,8 @@ namespace CharsToGifs
         {
             using (FileStream fileStream = new FileStream(pngPath, FileMode.Open))
             {
-                byte value = 0;
                 fileStream.Seek(0, SeekOrigin.End);
-                fileStream.WriteByte(value);
+                fileStream.WriteByte(0);
             }
         }
         List<Def> readDef(string outputCharDirectory)
@@ -333,11 +330,11 @@ namespace CharsToGifs
                 {
                     Def def = new Def();
                     string[] fields = line.Split(',');
-                    def.group = fields[0].TrimStart(new char[0]);
-                    def.index = fields[1].TrimStart(new char[0]);
-                    def.name = fields[2].TrimStart(new char[0]);
-                    def.x = int.Parse(fields[3].TrimStart(new char[0]));
-                    def.y = int.Parse(fields[4].TrimStart(new char[0]));
+                    def.group = fields[0].TrimStart();
+                    def.index = fields[1].TrimStart();
+                    def.name = fields[2].TrimStart();
+                    def.x = int.Parse(fields[3].TrimStart());
+                    def.y = int.Parse(fields[4].TrimStart());
                     defs.Add(def);
                 }
             }
@@ -377,7 +374,6 @@ namespace CharsToGifs
                 using (Stream input = new FileStream(gifName, FileMode.Open))
                 {
                     int token;
-                    int[] data = new int[8];
                     while ((token = input.ReadByte()) != -1)
                     {
                         if (tick.Count == 0)
@@ -407,7 +403,6 @@ namespace CharsToGifs
                                     tick.RemoveAt(0);
                                     break;
                                 }
-                                data[i] = token;
                             }
                         }
                     }
